@@ -168,6 +168,9 @@ sealed class MainForm : Form
         log.Multiline = true; log.ReadOnly = true; log.ScrollBars = ScrollBars.Vertical; log.WordWrap = true; log.AcceptsReturn = true;
         log.BorderStyle = BorderStyle.None; log.BackColor = Color.White; log.Dock = DockStyle.Fill;
         logFrame.Controls.Add(log); logGroup.Controls.Add(logFrame); Controls.Add(logGroup);
+        // Docking runs from the last child to the first, so the Fill group goes to the front and is
+        // docked last, taking only the space the rows leave.
+        logGroup.BringToFront();
         // Later-added controls with Dock Top sit above earlier ones, so the order is adjusted
         // here: topRow1 and status2 swap child indexes so the button row ends up at the very top
         // and the progress block just above the log.

@@ -108,6 +108,19 @@ public class ImagePad4ToolTests
     }
 
     [Fact]
+    public void LogSitsBetweenProgressBlockAndStartButton()
+    {
+        using (MainForm form = new MainForm())
+        {
+            form.Show();
+            Control[] controls = All(form).ToArray();
+            Control log = controls.OfType<GroupBox>().Single(), progressBlock = controls.OfType<ProgressBar>().Single().Parent;
+            Assert.True(log.Top >= progressBlock.Bottom, "log top " + log.Top + " above progress bottom " + progressBlock.Bottom);
+            Assert.True(log.Bottom <= controls.OfType<Button>().Single(b => b.Text == "开始处理").Top);
+        }
+    }
+
+    [Fact]
     public void SelfTestPasses()
     {
         Assert.Equal(0, typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--self-test" } }));
