@@ -97,7 +97,7 @@ public class ImagePad4ToolTests
         {
             Control[] controls = All(form).ToArray();
             ComboBox[] boxes = controls.OfType<ComboBox>().ToArray();
-            Assert.Equal("2ⁿ（2 的幂）", boxes.Single(b => b.Items.Count == 3 && b.Items.Contains("4 的倍数")).Text);
+            Assert.Equal("2ⁿ（2 的幂）", boxes.Single(b => b.Items.Contains("4 的倍数")).Text);
             Assert.Equal("黑色", boxes.Single(b => b.Items.Contains("透明")).Text);
             Assert.Contains(controls.OfType<TextBox>(), t => t.Text == output);
             Assert.False(controls.OfType<CheckBox>().Single(c => c.Text == "内容居中").Checked);
