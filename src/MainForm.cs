@@ -78,8 +78,14 @@ sealed class MainForm : Form
         var paths = new List<string>();
         foreach (var p in inputs)
         {
-            if (File.Exists(p) && IsImage(p)) paths.Add(p);
-            else if (Directory.Exists(p)) paths.AddRange(Directory.EnumerateFiles(p, "*", recursiveBox.Checked ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly).Where(IsImage));
+            // A subfolder that cannot be read ends that folder's listing; the images found before it
+            // are kept and the reason is logged.
+            try
+            {
+                if (File.Exists(p) && IsImage(p)) paths.Add(p);
+                else if (Directory.Exists(p)) paths.AddRange(Directory.EnumerateFiles(p, "*", recursiveBox.Checked ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly).Where(IsImage));
+            }
+            catch (Exception ex) { Log("[添加失败] " + p + "；" + ex.Message); }
         }
         AddFiles(paths);
         if (starts && files.Count > 0)
@@ -183,18 +189,23 @@ sealed class MainForm : Form
     private bool IsImage(string path) => Extensions.Contains(Path.GetExtension(path).ToLowerInvariant());
     private void ChooseFiles(object sender, EventArgs e)
     {
+        // Adding is refused while running for the same reason as clearing.
+        if (running) return;
         using (var dialog = new OpenFileDialog { Multiselect = true, Filter = "图片文件|*.jpg;*.jpeg;*.png;*.bmp;*.gif;*.tif;*.tiff|所有文件|*.*" })
             if (dialog.ShowDialog() == DialogResult.OK) AddFiles(dialog.FileNames);
     }
     private void ChooseFolder(object sender, EventArgs e)
     {
+        if (running) return;
         var folder = ModernFolderPicker.Show(this.Handle, "选择图片文件夹");
         if (!string.IsNullOrEmpty(folder))
         {
             var option = recursiveBox.Checked ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
             // Paths that contain the default output folder name are skipped so earlier results are
-            // not padded a second time; startup folder arguments are not filtered this way.
-            AddFiles(Directory.EnumerateFiles(folder, "*", option).Where(IsImage).Where(p => !p.Contains("像素补齐_输出")));
+            // not padded a second time; startup folder arguments are not filtered this way. A subfolder
+            // that cannot be read leaves the list as it was and the reason is logged.
+            try { AddFiles(Directory.EnumerateFiles(folder, "*", option).Where(IsImage).Where(p => !p.Contains("像素补齐_输出")).ToList()); }
+            catch (Exception ex) { Log("[添加失败] " + folder + "；" + ex.Message); }
         }
     }
     private void ChooseOutput(object sender, EventArgs e)
@@ -289,8 +300,9 @@ sealed class MainForm : Form
             var line = string.Format("[{0}] {1}  {2} -> {3}  {4}", result.Success ? "成功" : "失败", Path.GetFileName(result.Source), result.OldSize, result.NewSize, result.Message);
             Log(line);
             // Each failure is appended at once, so the report keeps the earlier lines if the batch
-            // stops part way.
-            if (!result.Success) File.AppendAllText(reportPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + line + Environment.NewLine, System.Text.Encoding.UTF8);
+            // stops part way; a report that cannot be written is logged and the batch goes on.
+            try { if (!result.Success) File.AppendAllText(reportPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + line + Environment.NewLine, System.Text.Encoding.UTF8); }
+            catch (Exception ex) { Log("[报告写入失败] " + reportPath + "；" + ex.Message); }
             progress.Value = i + 1; status.Text = "进度：" + (i+1) + "/" + files.Count;
             var elapsedSeconds = watch.Elapsed.TotalSeconds;
             // Estimate = average seconds per finished file × files left. Example: 30 s after 10 of

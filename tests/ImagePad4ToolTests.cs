@@ -121,6 +121,40 @@ public class ImagePad4ToolTests
     }
 
     [Fact]
+    public void BatchInPlaceRunsToTheEndWhenTheReportCannotBeWrittenAndOpensNoPickerMeanwhile()
+    {
+        // The first file's folder, where the in-place report goes, is gone by the time Start is pressed.
+        string directory = NewFolder(), gone = Path.Combine(directory, "gone");
+        Directory.CreateDirectory(gone);
+        string broken = Path.Combine(gone, "broken.png"), good = SaveImage(directory, "good.png", 5, 5, ImageFormat.Png);
+        File.WriteAllText(broken, "not an image");
+        List<string> dialogs = new List<string>();
+        using (MainForm form = new MainForm(new[] { broken, good }))
+        {
+            Directory.Delete(gone, true);
+            Control[] controls = All(form).ToArray();
+            Button[] buttons = controls.OfType<Button>().ToArray();
+            // Each other window (a picker, the summary) is noted and closed; the form closes after the
+            // summary, or after about five seconds without one.
+            Timer timer = new Timer { Interval = 100 };
+            int ticks = 0;
+            timer.Tick += delegate
+            {
+                Form[] open = Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray();
+                foreach (Form dialog in open) { dialogs.Add(dialog.Text); dialog.Close(); }
+                if (open.Length == 0 && (dialogs.Contains(form.Text) || ++ticks > 50)) { timer.Stop(); form.Close(); }
+            };
+            // The pickers are pressed while the first file is still being processed.
+            form.Shown += delegate { timer.Start(); buttons.Single(b => b.Text == "开始处理").PerformClick(); buttons.Single(b => b.Text == "选择多个图片").PerformClick(); buttons.Single(b => b.Text == "选择文件夹").PerformClick(); };
+            Application.Run(form);
+            Assert.Equal(new[] { form.Text }, dialogs);
+            Assert.Contains(controls.OfType<Label>(), l => l.Text == "完成：成功 1，失败 1");
+        }
+        using (Image padded = Image.FromFile(good)) Assert.Equal(new Size(8, 8), padded.Size);
+        Directory.Delete(directory, true);
+    }
+
+    [Fact]
     public void SelfTestPasses()
     {
         Assert.Equal(0, typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--self-test" } }));
