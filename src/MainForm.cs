@@ -234,7 +234,7 @@ sealed class MainForm : Form
         var dropped = e.Data.GetData(DataFormats.FileDrop) as string[];
         if (dropped == null || dropped.Length == 0) return;
         var accepted = new List<string>();
-        var skippedFolders = 0;
+        var droppedFolders = 0;
         foreach (var path in dropped)
         {
             try
@@ -245,16 +245,14 @@ sealed class MainForm : Form
                 }
                 else if (Directory.Exists(path))
                 {
-                    // This counts folders found, which the summary reports; their images are still
-                    // added.
-                    skippedFolders++;
+                    droppedFolders++;
                     var option = recursiveBox.Checked ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
                     accepted.AddRange(Directory.EnumerateFiles(path, "*", option).Where(IsImage).Where(p => !p.Contains("像素补齐_输出")));
                 }
             }
             catch (Exception ex) { Log("[拖入失败] " + path + "；" + ex.Message); }
         }
-        var before = files.Count; AddFiles(accepted); Log($"已拖入 {dropped.Length} 个项目（其中 {skippedFolders} 个文件夹），新增 {files.Count-before} 张图片。");
+        var before = files.Count; AddFiles(accepted); Log($"已拖入 {dropped.Length} 个项目（其中 {droppedFolders} 个文件夹），新增 {files.Count-before} 张图片。");
     }
     private void AddFiles(IEnumerable<string> paths)
     {
