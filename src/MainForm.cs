@@ -134,9 +134,7 @@ sealed class MainForm : Form
         recursiveBox.Text = "文件夹含子目录"; recursiveBox.Checked = true; recursiveBox.AutoSize = true; recursiveBox.Margin = new Padding(12,6,0,0); topRow2.Controls.Add(recursiveBox);
         Controls.Add(topRow2);
 
-        var outRow = new TableLayoutPanel { Dock = DockStyle.Top, Height = 38, Padding = new Padding(8, 2, 8, 2), ColumnCount = 3 };
-        // The column count given above is overridden here to fit the four cells in the row.
-        outRow.ColumnCount = 4;
+        var outRow = new TableLayoutPanel { Dock = DockStyle.Top, Height = 38, Padding = new Padding(8, 2, 8, 2), ColumnCount = 4 };
         outRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         outRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         outRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
