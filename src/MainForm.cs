@@ -151,16 +151,16 @@ sealed class MainForm : Form
         fileList.DragOver += FileListDragEnter;
         fileList.DragDrop += FileListDragDrop;
         Controls.Add(fileList);
-        var status2 = new TableLayoutPanel { Dock = DockStyle.Top, Height = 58, Padding = new Padding(8), ColumnCount = 3, RowCount = 2 };
-        status2.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 40));
-        status2.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 30));
-        status2.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 30));
-        progress.Dock = DockStyle.Fill; status2.Controls.Add(progress, 0, 0); status2.SetColumnSpan(progress, 3);
+        var progressRow = new TableLayoutPanel { Dock = DockStyle.Top, Height = 58, Padding = new Padding(8), ColumnCount = 3, RowCount = 2 };
+        progressRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 40));
+        progressRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 30));
+        progressRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 30));
+        progress.Dock = DockStyle.Fill; progressRow.Controls.Add(progress, 0, 0); progressRow.SetColumnSpan(progress, 3);
         status.Text = "就绪"; status.AutoSize = true;
         elapsed.Text = "已用时间：00:00:00"; elapsed.AutoSize = true;
         remaining.Text = "剩余时间：--:--:--"; remaining.AutoSize = true;
-        status2.Controls.Add(status, 0, 1); status2.Controls.Add(elapsed, 1, 1); status2.Controls.Add(remaining, 2, 1);
-        Controls.Add(status2);
+        progressRow.Controls.Add(status, 0, 1); progressRow.Controls.Add(elapsed, 1, 1); progressRow.Controls.Add(remaining, 2, 1);
+        Controls.Add(progressRow);
         startButton.Text = "开始处理"; startButton.Dock = DockStyle.Bottom; startButton.Height = 42;
         startButton.Click += StartProcessing; Controls.Add(startButton);
         var info = new StatusStrip { Dock = DockStyle.Bottom, SizingGrip = false };
@@ -176,11 +176,11 @@ sealed class MainForm : Form
         // docked last, taking only the space the rows leave.
         logGroup.BringToFront();
         // Later-added controls with Dock Top sit above earlier ones, so the order is adjusted
-        // here: topRow1 and status2 swap child indexes so the button row ends up at the very top
+        // here: topRow1 and progressRow swap child indexes so the button row ends up at the very top
         // and the progress block just above the log.
-        int topIndex = Controls.GetChildIndex(topRow1), restIndex = Controls.GetChildIndex(status2);
-        if (topIndex < restIndex) { Controls.SetChildIndex(topRow1, restIndex); Controls.SetChildIndex(status2, topIndex); }
-        else { Controls.SetChildIndex(status2, topIndex); Controls.SetChildIndex(topRow1, restIndex); }
+        int topIndex = Controls.GetChildIndex(topRow1), progressIndex = Controls.GetChildIndex(progressRow);
+        if (topIndex < progressIndex) { Controls.SetChildIndex(topRow1, progressIndex); Controls.SetChildIndex(progressRow, topIndex); }
+        else { Controls.SetChildIndex(progressRow, topIndex); Controls.SetChildIndex(topRow1, progressIndex); }
     }
     private Button Button(string text, EventHandler handler) { var b = new Button { Text = text, AutoSize = true }; b.Click += handler; return b; }
 
